@@ -1,0 +1,150 @@
+using System;
+using System.Collections;
+using System.Xml;
+using ReqRespDNClient;
+
+namespace MiveRex
+{
+    /// <summary>
+    /// Thin wrappers over the service's external API; exceptions are swallowed and empty or partial
+    /// results are returned.
+    /// </summary>
+    public class APICalls
+    {
+        public string ackAlert(long errID, int ackAlerts, string ackedBy)
+        {
+            string aValue = "";
+            try
+            {
+                string _DBGSource = "APICalls-AcknowledgeAlert";
+                Request request = new Request();
+
+                // Arguments are appended to the query unencoded, so an ackedBy containing '&' or
+                // '=' adds or alters parameters.
+                if (!request.SendExternalAPIRequest("ACK_ALERT", "&ERRID=" + errID + "&ACKALERTS=" + ackAlerts + "&ACKBY=" + ackedBy, ref aValue, false, _DBGSource))
+                {
+                    Request.RecordErrMsg(_DBGSource, String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy));
+                    // On failure the returned string is the error text, so callers must inspect
+                    // the content to detect failure.
+                    aValue += String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
+                }
+            }
+            catch (Exception err)
+            {
+                String _Error = err.ToString();
+            }
+            return aValue;
+        }
+
+        public Hashtable CreateServerList(int groupID, int includeChildGroups, string ComputerName)
+        {
+
+            Hashtable aValue = new Hashtable();
+
+            try
+            {
+                String returnedAPIString = "";
+                string _DBGSource = "APICalls-CreateServerList";
+                String xmlSearchTag = "server";
+                Request request = new Request();
+
+                if (!request.SendExternalAPIRequest("GET_SERVER_LIST", "&GID=" + groupID + "&ALL=" + includeChildGroups + "&XML=1", ref returnedAPIString, false, _DBGSource))
+                {
+                    Request.RecordErrMsg(_DBGSource, String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID));
+                    aValue.Add(String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID), null);
+                }
+                else
+                {
+                    CreateAPIHashtable(xmlSearchTag, ref returnedAPIString, ref aValue);
+                }
+            }
+            catch (Exception err)
+            {
+                String _Error = err.ToString();
+            }
+            return aValue;
+
+        }
+
+        public Hashtable CreateMonitorList(int compID, string ComputerName)
+        {
+
+            Hashtable aValue = new Hashtable();
+
+            try
+            {
+                String returnedAPIString = "";
+                string _DBGSource = "APICalls-CreateMonitorList";
+                String xmlSearchTag = "monitor";
+                Request request = new Request();
+                
+                if (!request.SendExternalAPIRequest("GET_MONITOR_INFO", "&CID=" + compID+ "&FORMAT_DATE=1", ref returnedAPIString, false, _DBGSource))
+                {
+                    Request.RecordErrMsg(_DBGSource, String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID));
+                    aValue.Add(String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID), null);
+                }
+                else
+                {
+                    CreateAPIHashtable(xmlSearchTag, ref returnedAPIString, ref aValue);
+                }
+            }
+            catch (Exception err)
+            {
+                String _Error = err.ToString();
+            }
+            return aValue;
+
+        }
+
+
+        /// <summary>
+        /// Builds one entry per matching element: the key is its ID attribute and the value is a
+        /// table of its other attributes. Any exception stops the loop and leaves only the entries
+        /// added so far.
+        /// </summary>
+        public  void CreateAPIHashtable(String xmlSearchTag, ref String returnedAPIString, ref Hashtable mainList)
+        {
+            try
+            {
+                string curKey = "";
+
+                // Create the output document and load it into and XmlDocment
+                XmlDocument doc = new XmlDocument();
+                // Disables external entity and DTD resolution while parsing the reply.
+                doc.XmlResolver = null;
+
+                doc.LoadXml(returnedAPIString);
+                // Collect all XML nodes of the of specified type, one at a time.
+                XmlNodeList parentList = doc.GetElementsByTagName(xmlSearchTag);
+
+                for (int i = 0; i < parentList.Count; i++)
+                {
+                    Hashtable aValue = new Hashtable();
+
+                    // Create a HashTable of the Values of all parameters in a XMLNode
+                    foreach (XmlAttribute attributeNode in parentList[i].Attributes)
+                    {
+                        switch (attributeNode.Name.ToUpper())
+                        {
+                            case "ID":
+                                // curKey is not reset between elements, so an element without ID
+                                // reuses the previous key and Add throws on the duplicate, ending
+                                // the loop.
+                                curKey = attributeNode.Value.ToString();
+                                break;
+                            default:
+                                aValue.Add(attributeNode.Name.ToString(), attributeNode.Value.ToString());
+                                break;
+                        }
+                    }
+                    mainList.Add(curKey, aValue);
+                }
+            }
+            catch (Exception err)
+            {
+                String _Error = err.ToString();
+            }
+        }
+        
+    }
+}
