@@ -155,6 +155,8 @@ namespace PASystemDetails
             ScheduledTasks2();
             SystemInformation();
             WindowsSystemUpdates();
+            AppInventoryInformation();
+            BIOSInfomation();
         }
 
         /// <summary>
@@ -569,7 +571,7 @@ namespace PASystemDetails
                         }
                     }
                     Constants.Logging("DEB:", null, String.Format("PipeLine Error - [Time:{0}] [Mesage:{1}]", GetTimerValue(), sBuilder.ToString()), ref bDebugLogging, ref logLocation);
-                    Constants.Logging("NORMAL:", null, String.Format("PipeLine Error - [Time:{0}] [Mesage:{1}]", GetTimerValue(), sBuilder.ToString()), ref bDebugLogging, ref logLocation);
+                    Constants.Logging("NORMAL:", null, String.Format("PipeLine Error - [Time:{0}] [Mesage:{1}]", GetTimerValue(), sBuilder.ToString()), ref logging, ref logLocation);
                 }
 
                 // This is reached only when no exception is thrown. After an exception, the
