@@ -421,14 +421,13 @@ namespace MiveRex
         }
 
         /// <summary>
-        /// -1 means this machine. Convert.ToInt16 throws OverflowException for MachineID above
-        /// 32767, and that occurs outside the try block.
+        /// -1 means this machine.
         /// </summary>
         public Hashtable GetMonitorList(int compID = -1)
         {
             Hashtable aValue = new Hashtable();
             if (compID == -1)
-                compID = Convert.ToInt16(MachineID);
+                compID = Convert.ToInt32(MachineID);
 
             // Errors are swallowed, so a failure yields an empty table; a request failure instead
             // yields a single entry whose key is the error text and whose value is null.

@@ -215,7 +215,7 @@ namespace MiveRex
 					{
 						// RETCODE PID|777777777
 
-						string[] afterColon = cmd.Split(' ');
+						string[] afterColon = cmd.Split(' ', '|');
 						int pidRequested = Convert.ToInt32(afterColon[1]);
 						if(pidRequested != Process.GetCurrentProcess().Id)
 						{
@@ -349,11 +349,9 @@ namespace MiveRex
 						case ' ':
 							if (!bInBoundary)
 							{
-								if (ix > (from + 1))
-								{
+								if (ix > from)
 									tokens.Add(args.Substring(from, ix - from));
-									from = ix + 1;
-								}
+								from = ix + 1;
 							}
 							break;
 							
@@ -365,7 +363,7 @@ namespace MiveRex
 						ix++;
 					}
 					
-					if (ix > (from + 1))
+					if (ix > from)
 						tokens.Add(args.Substring(from, ix - from));
 					
 					// Now convert the string array to a command line class for arguments

@@ -17,7 +17,6 @@ namespace ServiceStandIn
 	public class MonitoringService
 	{
 		private readonly HttpListener listener = new HttpListener();
-		private readonly object dataLock = new object();
 		public readonly Dictionary<string, string> dataExchange = new Dictionary<string, string>();
 		public readonly List<string> computerDetails = new List<string>();
 		public TextWriter output = Console.Out;
@@ -65,7 +64,7 @@ namespace ServiceStandIn
 			string id = context.Request.Url.AbsolutePath.Trim('/');
 			string answer;
 			int status = 200;
-			lock (dataLock)
+			lock (dataExchange)
 			{
 				output.WriteLine("request {0} {1} session={2} apisession={3}: {4}", id, context.Request.Url.Query,
 					context.Request.Headers["SessionID"], context.Request.Headers["APISessionID"], body);
@@ -128,12 +127,44 @@ namespace ServiceStandIn
 
 	class Program
 	{
+		/// <summary>
+		/// ServiceStandIn port [data file]: serves the requests, starts MiveRex, then takes lines
+		/// from standard input: "STORE id file" saves the file's text as data-exchange entry id,
+		/// "SHOW id" prints entry id, any other line is a command sent to MiveRex.
+		/// </summary>
 		static void Main(string[] args)
 		{
-			MonitoringService service = new MonitoringService(Convert.ToInt32(args[0]));
+			int port = Convert.ToInt32(args[0]);
+			MonitoringService service = new MonitoringService(port);
 			service.Start();
-			Console.WriteLine("Monitoring service stand-in listening on 127.0.0.1:{0}", args[0]);
-			Thread.Sleep(Timeout.Infinite);
+			Console.WriteLine("Monitoring service stand-in listening on 127.0.0.1:{0}", port);
+			MiveRexHost miveRex = new MiveRexHost();
+			miveRex.Start(port, Path.GetFullPath("MiveRex.log"));
+			Console.WriteLine("MiveRex said GO {0}", miveRex.Pid);
+			for (string line; null != (line = Console.ReadLine()); )
+			{
+				string[] words = line.Split(new[] { ' ' }, 3);
+				if ("STORE" == words[0] && 3 == words.Length)
+				{
+					lock (service.dataExchange)
+						service.dataExchange[words[1]] = File.ReadAllText(words[2]);
+					Console.WriteLine("stored {0}", words[1]);
+				}
+				else if ("SHOW" == words[0] && 2 == words.Length)
+				{
+					string entry;
+					lock (service.dataExchange)
+						service.dataExchange.TryGetValue(words[1], out entry);
+					Console.WriteLine("entry {0}: {1}", words[1], entry ?? "(none)");
+				}
+				else if (0 < line.Length)
+				{
+					uint key = miveRex.Send(line);
+					Console.WriteLine("key {0}", key);
+					uint value = miveRex.ReturnCode(key);
+					Console.WriteLine("return value {0} (0x{0:X8})", value);
+				}
+			}
 		}
 	}
 }
