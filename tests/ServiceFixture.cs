@@ -16,7 +16,7 @@ namespace Tests
 	{
 		public const int Port = 18100;
 		public const string PageUrl = "http://127.0.0.1:18101/report.html";
-		public readonly MonitoringService Service = new MonitoringService(Port);
+		public readonly MonitoringService Service = new MonitoringService(Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "database.xml"));
 		public readonly MiveRexHost MiveRex = new MiveRexHost();
 		public readonly StringWriter Output = new StringWriter();
 		public readonly string Log = PASystemDetailsTests.TempFile("miverex-test.log");

@@ -89,7 +89,7 @@ namespace MiveRex
 			if (!req.SendRequest(CMD_GET_EXTERNAL_INFO_ENTRY, string.Format("<DEXID>{0}</DEXID>", dataExchangeID),
 				ref entry, ref retCode, true, caller))
 			{
-				Request.RecordErrMsg(caller, string.Format("No script under DEXID {0}: {1}", dataExchangeID, entry));
+				Request.RecordErrMsg(caller, string.Format("No script under DEXID {0} ({1})", dataExchangeID, retCode));
 				return null;
 			}
 			return new XMLArchive(entry);

@@ -28,7 +28,7 @@ namespace PAWMI
 			try
 			{
 				if (!request.SendRequest(35, String.Format("<DEXID>{0}</DEXID>", dexid), ref stored, ref code, true, "GetWMI"))
-					throw new InvalidOperationException(String.Format("The WMI request {0} could not be read: {1}", dexid, stored));
+					throw new InvalidOperationException(String.Format("The WMI request {0} could not be read ({1})", dexid, code));
 				XMLArchive archive = new XMLArchive(stored);
 				string computer = "", query = "";
 				archive.ReadFromArchive("COMPUTER", ref computer, "");

@@ -59,8 +59,8 @@ namespace ReqRespDNClient
 		private static readonly object logLock = new object();
 
 		/// <summary>
-		/// Sends one request; false with a failure code (and the reason as response) when the
-		/// service can't be reached or refuses it. bLogFailure records a failure in the log.
+		/// Sends one request; false with a failure code, and response untouched, when the service
+		/// can't be reached or refuses it. bLogFailure records the failure and its reason in the log.
 		/// </summary>
 		public bool SendRequest(uint requestID, string data, ref string response, ref rrCode code, bool bLogFailure, string debugSource)
 		{
@@ -104,9 +104,8 @@ namespace ReqRespDNClient
 			{
 				HttpWebResponse answer = ex.Response as HttpWebResponse;
 				code = null == answer ? rrCode.RRC_ConnectFailed : rrCode.RRC_Refused;
-				response = null == answer ? ex.Message : ReadBody(answer);
 				if (bLogFailure)
-					RecordErrMsg(debugSource, String.Format("Request to {0} failed ({1}): {2}", url, code, response));
+					RecordErrMsg(debugSource, String.Format("Request to {0} failed ({1}): {2}", url, code, null == answer ? ex.Message : ReadBody(answer)));
 				return false;
 			}
 		}

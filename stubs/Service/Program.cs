@@ -3,10 +3,13 @@
 // request and answers it from what it was sent, in the wire format of stubs/Lib/Request.cs.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Xml;
 
 namespace ServiceStandIn
 {
@@ -19,11 +22,26 @@ namespace ServiceStandIn
 		private readonly HttpListener listener = new HttpListener();
 		public readonly Dictionary<string, string> dataExchange = new Dictionary<string, string>();
 		public readonly List<string> computerDetails = new List<string>();
+		private readonly Dictionary<string, string> statIDs = new Dictionary<string, string>();
+		public readonly Dictionary<string, List<string>> statValues = new Dictionary<string, List<string>>();
+		private readonly Dictionary<string, string> storedValues = new Dictionary<string, string>();
+		private readonly Dictionary<string, string> customProperties = new Dictionary<string, string>();
+		/// <summary>
+		/// What nothing here sends, read from the data file: &lt;server&gt; (ID, name, group),
+		/// &lt;group&gt; (ID, parent), &lt;monitor&gt; (ID, computer, title, status),
+		/// &lt;inventory&gt; (computer, property, value), &lt;property&gt; (type, id, name, value),
+		/// &lt;alert&gt; (ERRID).
+		/// </summary>
+		public readonly XmlDocument database = new XmlDocument();
 		public TextWriter output = Console.Out;
 
-		public MonitoringService(int port)
+		public MonitoringService(int port, string dataFile = null)
 		{
 			listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
+			if (null == dataFile)
+				database.LoadXml("<database/>");
+			else
+				database.Load(dataFile);
 		}
 
 		public void Start()
@@ -62,6 +80,11 @@ namespace ServiceStandIn
 			using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
 				body = reader.ReadToEnd();
 			string id = context.Request.Url.AbsolutePath.Trim('/');
+			if ("api" == id)
+			{
+				body = context.Request.QueryString["CMD"];
+				id = "api " + body;
+			}
 			string answer;
 			int status = 200;
 			lock (dataExchange)
@@ -70,7 +93,7 @@ namespace ServiceStandIn
 					context.Request.Headers["SessionID"], context.Request.Headers["APISessionID"], body);
 				try
 				{
-					answer = Handle(id, body);
+					answer = "api " + body == id ? HandleAPI(body, context.Request.QueryString) : Handle(id, body);
 				}
 				catch (Exception ex)
 				{
@@ -105,9 +128,84 @@ namespace ServiceStandIn
 				case "232":
 					computerDetails.Add(body);
 					return "";
+				case "248":
+					string statKey = Element(body, "MONID") + "/" + Element(body, "STATNAME");
+					if (!statIDs.ContainsKey(statKey))
+						statIDs[statKey] = (statIDs.Count + 1).ToString();
+					return statIDs[statKey];
+				case "249":
+					if (!statIDs.ContainsValue(Element(body, "STATID")))
+						throw new ArgumentException(String.Format("No stat {0}", Element(body, "STATID")));
+					if (!statValues.ContainsKey(Element(body, "STATID")))
+						statValues[Element(body, "STATID")] = new List<string>();
+					statValues[Element(body, "STATID")].Add(Element(body, "VAL"));
+					return "";
+				case "250":
+					string stored;
+					return storedValues.TryGetValue(Element(body, "MONID") + "/" + Element(body, "NAME"), out stored) ? stored : "";
+				case "251":
+					storedValues[Element(body, "MONID") + "/" + Element(body, "NAME")] = Element(body, "VAL");
+					return "";
+				case "325":
+					customProperties[Element(body, "TYPE") + "/" + Element(body, "ID") + "/" + Element(body, "NAME")] = Element(body, "VAL");
+					return "";
+				case "278":
+					string property;
+					string propertyKey = Element(body, "OT") + "/" + Element(body, "OID") + "/" + Element(body, "NAME");
+					if (customProperties.TryGetValue(propertyKey, out property))
+						return property;
+					return Find(String.Format("property[@type='{0}' and @id='{1}' and @name='{2}']", Element(body, "OT"), Element(body, "OID"), Element(body, "NAME"))).GetAttribute("value");
+				case "318":
+					return Find(String.Format("inventory[@computer='{0}' and @property='{1}']", Element(body, "CID"), Element(body, "PID"))).GetAttribute("value");
+				case "202":
+					XmlElement computer = Find(String.Format("server[@name='{0}']", Element(body, "OC")));
+					return String.Format("<STAT>{0}</STAT>", Find(String.Format("monitor[@computer='{0}' and @title='{1}']", computer.GetAttribute("ID"), Element(body, "MT"))).GetAttribute("status"));
+				case "252":
+					output.WriteLine("mail to {0} from {1}: {2}\n{3}", Element(body, "TO"), Element(body, "FROM"), Element(body, "SUBJECT"), Element(body, "BODY"));
+					return "";
+				case "350":
+					output.WriteLine("script log: {0}", Element(body, "MSG"));
+					return "";
 				default:
 					throw new ArgumentException(String.Format("Unknown request {0}", id));
 			}
+		}
+
+		/// <summary>
+		/// The external API: the servers of a group (and its child groups), the monitors of a
+		/// computer, and acknowledging an alert.
+		/// </summary>
+		private string HandleAPI(string command, NameValueCollection arguments)
+		{
+			switch (command)
+			{
+				case "GET_SERVER_LIST":
+					List<string> groups = new List<string> { arguments["GID"] };
+					for (int i = 0; "1" == arguments["ALL"] && i < groups.Count; i++)
+						groups.AddRange(database.DocumentElement.SelectNodes(String.Format("group[@parent='{0}']", groups[i])).Cast<XmlElement>().Select(g => g.GetAttribute("ID")));
+					return "<servers>" + String.Concat(database.DocumentElement.SelectNodes("server").Cast<XmlElement>()
+						.Where(server => "0" == arguments["GID"] || groups.Contains(server.GetAttribute("group"))).Select(server => server.OuterXml)) + "</servers>";
+				case "GET_MONITOR_INFO":
+					return "<monitors>" + String.Concat(database.DocumentElement.SelectNodes(String.Format("monitor[@computer='{0}']", arguments["CID"])).Cast<XmlElement>().Select(monitor => monitor.OuterXml)) + "</monitors>";
+				case "ACK_ALERT":
+					XmlElement alert = Find(String.Format("alert[@ERRID='{0}']", arguments["ERRID"]));
+					alert.SetAttribute("ackedBy", arguments["ACKBY"]);
+					alert.SetAttribute("acked", arguments["ACKALERTS"]);
+					return "OK";
+				default:
+					throw new ArgumentException(String.Format("Unknown API command {0}", command));
+			}
+		}
+
+		/// <summary>
+		/// The database's element at that path; an error when there is none.
+		/// </summary>
+		private XmlElement Find(string path)
+		{
+			XmlElement element = (XmlElement)database.DocumentElement.SelectSingleNode(path);
+			if (null == element)
+				throw new ArgumentException(String.Format("No {0}", path));
+			return element;
 		}
 
 		/// <summary>
@@ -135,7 +233,7 @@ namespace ServiceStandIn
 		static void Main(string[] args)
 		{
 			int port = Convert.ToInt32(args[0]);
-			MonitoringService service = new MonitoringService(port);
+			MonitoringService service = new MonitoringService(port, 1 < args.Length ? args[1] : null);
 			service.Start();
 			Console.WriteLine("Monitoring service stand-in listening on 127.0.0.1:{0}", port);
 			MiveRexHost miveRex = new MiveRexHost();
