@@ -3,7 +3,7 @@ using System.Diagnostics;
 using Client.Properties;
 using System.Configuration;
 
-namespace TALDANEX.TALDANEXClient.UIHelper
+namespace TALDANEX.TALDANEXClient.ClientLogging
 {
     /// <summary>
     /// Logger class is read at the client terminal start-up, enabling logging 

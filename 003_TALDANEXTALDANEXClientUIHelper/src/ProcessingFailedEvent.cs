@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using TALDANEX.TALDANEXClient.ClientInformationService;
 
 namespace TALDANEX.TALDANEXClient.UIHelper
 {

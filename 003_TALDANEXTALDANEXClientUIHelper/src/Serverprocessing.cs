@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using TALDANEX.TALDANEXClient.ClientStorage;
 
 using Logger = TALDANEX.TALDANEXClient.ClientLogging.Logger;
+using Properties = Client.Properties;
 
 namespace TALDANEX.TALDANEXClient.UIHelper
 {  /// <summary>

@@ -1,8 +1,9 @@
 using System;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using System.Management;
 using Client.Properties;
-using TALDANEX.TALDANEXClient.ClientInformationService;
 using TALDANEX.TALDANEXClient.UIHelper;
 
 namespace TALDANEX.TALDANEXClient.ClientStorage
@@ -93,5 +94,86 @@ namespace TALDANEX.TALDANEXClient.ClientStorage
         public DataStoreAppConfigException(string message, Exception inner)
             : base(message, inner)
         { }
+    }
+
+    /// <summary>
+    /// The client terminal's stored state, kept in the user's settings: the timer lengths the
+    /// web service configured, the registration and the licence; and this machine's unique id.
+    /// </summary>
+    public class DataStore : IDisposable
+    {
+        private Form m_form;
+
+        public DataStore(Form form)
+        {
+            m_form = form;
+        }
+
+        /// <summary>
+        /// How long a web service call may take, in milliseconds.
+        /// </summary>
+        public int AbortTimerLength
+        {
+            get { return Settings.Default.AbortTimerLength; }
+        }
+
+        /// <summary>
+        /// Time between two licence polls, in milliseconds.
+        /// </summary>
+        public int PollingTimerLength
+        {
+            get { return Settings.Default.PollingTimerLength; }
+        }
+
+        public int BuyNowMaxNumPoll
+        {
+            get { return Settings.Default.BuyNowMaxNumPoll; }
+        }
+
+        public bool UserRegistered
+        {
+            get { return Settings.Default.UserRegistered; }
+            set
+            {
+                Settings.Default.UserRegistered = value;
+                Settings.Default.Save();
+            }
+        }
+
+        /// <summary>
+        /// The address of this machine's first network adapter (by adapter id) that has one,
+        /// so it is the same on every run; empty when no adapter has an address.
+        /// </summary>
+        public string UniqueMachineID
+        {
+            get
+            {
+                PhysicalAddress address = NetworkInterface.GetAllNetworkInterfaces()
+                    .Where(adapter => NetworkInterfaceType.Loopback != adapter.NetworkInterfaceType)
+                    .OrderBy(adapter => adapter.Id)
+                    .Select(adapter => adapter.GetPhysicalAddress())
+                    .FirstOrDefault(physical => 0 < physical.GetAddressBytes().Length);
+                return null == address ? "" : address.ToString();
+            }
+        }
+
+        /// <summary>
+        /// Keeps the licence key and level the web service sent; false, keeping nothing, when
+        /// either is empty.
+        /// </summary>
+        public bool SetRegistrationKey(string licenseKey, string licenseLevel)
+        {
+            if (String.IsNullOrEmpty(licenseKey) || String.IsNullOrEmpty(licenseLevel))
+                return false;
+            Settings.Default.LicenseKey = licenseKey;
+            Settings.Default.LicenseLevel = licenseLevel;
+            Settings.Default.Save();
+            return true;
+        }
+
+        public void Dispose()
+        {
+            Settings.Default.Save();
+        }
     }
 }
