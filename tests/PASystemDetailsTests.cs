@@ -55,7 +55,8 @@ namespace Tests
 			try
 			{
 				string output = TempFile("pasd-output.json"), log = TempFile("pasd-run.log");
-				int exitCode = Run(String.Format("-HOST 127.0.0.1 -PORT 18093 -CID 7 -GID 3 -OUTPUT {0} -LOG {1}", output, log));
+				service.dataExchange["5"] = "ann\u0001corp\u0001secret";
+				int exitCode = Run(String.Format("-HOST 127.0.0.1 -PORT 18093 -CID 7 -GID 3 -CREDDEXID 5 -OUTPUT {0} -LOG {1}", output, log));
 
 				Assert.Equal((int)RunScripts.ExitCode.EXIT_CODE_GOOD, exitCode);
 				string sent = service.computerDetails.Single();
@@ -65,6 +66,7 @@ namespace Tests
 				string logText = File.ReadAllText(log);
 				Assert.Contains("Exception in AntiVirusInforamtion", logText);
 				Assert.Contains("Finished BIOSInfomation", logText);
+				Assert.Contains("Running as corp\\ann", logText);
 			}
 			finally
 			{

@@ -72,6 +72,7 @@ namespace Tests
 			Assert.Equal(new[] { "ms", "ms" }, (string[])action.Item);
 			Assert.Equal(new List<string> { "ports1", "ports2" }, action.nameValues["ports"]);
 			Assert.Equal(2, action.nameValues.Count);
+			Assert.Equal("1.0.0.0", action.ProdVer);
 		}
 
 		[Fact]
@@ -178,7 +179,7 @@ namespace Tests
 				Assert.Equal(0u, monitor.GetStatID("latency"));
 				Assert.Equal("", monitor.GetValue("last run"));
 				Assert.Equal(PSMonScriptObj.MonitorStatusCodes.msUNKNOWN, monitor.GetMonitorStatus("pc1", "Ping", 1));
-				Assert.Equal(1, monitor.GetServerList().Count);
+				Assert.Single(monitor.GetServerList());
 			}
 			finally
 			{
