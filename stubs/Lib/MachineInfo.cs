@@ -39,6 +39,27 @@ namespace Stubs
 			return Value(processor, "model name") ?? String.Format("CPU implementer {0} part {1}", Value(processor, "CPU implementer"), Value(processor, "CPU part"));
 		}
 
+		/// <summary>
+		/// The number of processor packages: the distinct physical ids, at least one.
+		/// </summary>
+		internal static int PackageCount(List<Dictionary<string, string>> processors)
+		{
+			return Math.Max(1, processors.Select(p => Value(p, "physical id")).Distinct().Count(id => null != id));
+		}
+
+		/// <summary>
+		/// The operating system's name, from /etc/os-release.
+		/// </summary>
+		internal static string OSName()
+		{
+			return File.ReadAllLines("/etc/os-release").Where(l => l.StartsWith("PRETTY_NAME=")).Select(l => l.Substring(12).Trim('"')).FirstOrDefault();
+		}
+
+		internal static string KernelVersion()
+		{
+			return File.ReadAllText("/proc/sys/kernel/osrelease").Trim();
+		}
+
 		internal static string Value(Dictionary<string, string> values, string name)
 		{
 			string value;

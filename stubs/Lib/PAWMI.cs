@@ -3,7 +3,6 @@
 // Win32_Processor).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -78,15 +77,15 @@ namespace PAWMI
 				case "win32_operatingsystem":
 					return new List<Dictionary<string, object>> { new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) {
 						{ "CSName", Dns.GetHostName() },
-						{ "Caption", File.ReadAllLines("/etc/os-release").Where(l => l.StartsWith("PRETTY_NAME=")).Select(l => l.Substring(12).Trim('"')).FirstOrDefault() },
-						{ "Version", File.ReadAllText("/proc/sys/kernel/osrelease").Trim() },
+						{ "Caption", MachineInfo.OSName() },
+						{ "Version", MachineInfo.KernelVersion() },
 						{ "LastBootUpTime", MachineInfo.BootTimeUTC().ToString("yyyyMMddHHmmss.ffffff+000") },
 						{ "TotalVisibleMemorySize", MachineInfo.MemoryKB("MemTotal") },
 						{ "FreePhysicalMemory", MachineInfo.MemoryKB("MemAvailable") } } };
 				case "win32_computersystem":
 					return new List<Dictionary<string, object>> { new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) {
 						{ "Name", Dns.GetHostName() },
-						{ "NumberOfProcessors", Math.Max(1, processors.Select(p => MachineInfo.Value(p, "physical id")).Distinct().Count(id => null != id)) },
+						{ "NumberOfProcessors", MachineInfo.PackageCount(processors) },
 						{ "NumberOfLogicalProcessors", processors.Count },
 						{ "TotalPhysicalMemory", MachineInfo.MemoryKB("MemTotal") * 1024 } } };
 				case "win32_processor":

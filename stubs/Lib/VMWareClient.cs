@@ -123,7 +123,7 @@ namespace VMWareClient
 			CpuModel = MachineInfo.Model(processors[0]);
 			CpuMhz = MachineInfo.CpuMhz(processors[0]);
 			CpuThreadCount = processors.Count;
-			NumberOfCpuPackages = Math.Max(1, processors.Select(p => MachineInfo.Value(p, "physical id")).Distinct().Count(id => null != id));
+			NumberOfCpuPackages = MachineInfo.PackageCount(processors);
 			string cores = MachineInfo.Value(processors[0], "cpu cores");
 			NumberOfCpuCores = null == cores ? processors.Count : Convert.ToInt32(cores) * NumberOfCpuPackages;
 			MemoryInstalledMB = MachineInfo.MemoryKB("MemTotal") / 1024;
@@ -133,8 +133,8 @@ namespace VMWareClient
 			BiosRreleaseDate = null == biosDate ? (DateTime?)null : DateTime.ParseExact(biosDate, "MM/dd/yyyy", null);
 			SystemVendor = Dmi("sys_vendor");
 			SystemModel = Dmi("product_name");
-			VMWareProductName = File.ReadAllLines("/etc/os-release").Where(l => l.StartsWith("PRETTY_NAME=")).Select(l => l.Substring(12).Trim('"')).FirstOrDefault();
-			VMWareVersion = File.ReadAllText("/proc/sys/kernel/osrelease").Trim();
+			VMWareProductName = MachineInfo.OSName();
+			VMWareVersion = MachineInfo.KernelVersion();
 			BootTimeUTC = MachineInfo.BootTimeUTC();
 			PowerState = "poweredOn";
 			lastStaticQuery = DateTime.Now;
