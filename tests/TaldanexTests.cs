@@ -14,13 +14,13 @@ namespace Tests
 {
 	/// <summary>
 	/// The client library's jobs through Serverprocessing against the web service stand-in, which
-	/// is configured with a 2 s abort timer, 100 ms between polls and 3 polls.
+	/// is configured with a 20 s abort timer (a first call builds its XML serializers), 100 ms between polls and 3 polls.
 	/// </summary>
 	[Collection("web service")]
 	public class TaldanexTests : IDisposable
 	{
 		private const string Url = "http://127.0.0.1:18110/SharewareService.asmx";
-		private readonly SharewareServiceStandIn service = new SharewareServiceStandIn(18110, 2000, 100, 3);
+		private readonly SharewareServiceStandIn service = new SharewareServiceStandIn(18110, 20000, 100, 3);
 		private readonly StringWriter printed = new StringWriter();
 
 		public TaldanexTests()
@@ -28,7 +28,7 @@ namespace Tests
 			service.output = printed;
 			service.Start();
 			UseWebService(Url);
-			Settings.Default.AbortTimerLength = 2000;
+			Settings.Default.AbortTimerLength = 20000;
 			Settings.Default.PollingTimerLength = 100;
 			Settings.Default.BuyNowMaxNumPoll = 3;
 		}
@@ -92,7 +92,7 @@ namespace Tests
 		{
 			DataStoreInfo info = new DataStoreInfo("token", "Example", new DataStore(null).UniqueMachineID, DateTime.Now, null);
 			Client.TaldanexWebService.ClientAppConfig config = new Serverprocessing(info).ContactServerForDefaultStorage(info);
-			Assert.Equal(new[] { 2000, 100, 3 }, new[] { config.AbortTimerLength, config.PollingTimerLength, config.BuyNowMaxNumPoll });
+			Assert.Equal(new[] { 20000, 100, 3 }, new[] { config.AbortTimerLength, config.PollingTimerLength, config.BuyNowMaxNumPoll });
 			Assert.Matches("^[0-9A-F]{12}$", new DataStore(null).UniqueMachineID);
 		}
 
