@@ -10,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using Stubs;
 
 namespace ServiceStandIn
 {
@@ -17,9 +18,8 @@ namespace ServiceStandIn
 	/// The service's answers: data-exchange entries, keep-alive, and the computer details it is
 	/// sent, kept in memory.
 	/// </summary>
-	public class MonitoringService
+	public class MonitoringService : HttpStandIn
 	{
-		private readonly HttpListener listener = new HttpListener();
 		public readonly Dictionary<string, string> dataExchange = new Dictionary<string, string>();
 		public readonly List<string> computerDetails = new List<string>();
 		private readonly Dictionary<string, string> statIDs = new Dictionary<string, string>();
@@ -36,45 +36,15 @@ namespace ServiceStandIn
 		public TextWriter output = Console.Out;
 
 		public MonitoringService(int port, string dataFile = null)
+			: base(port)
 		{
-			listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
 			if (null == dataFile)
 				database.LoadXml("<database/>");
 			else
 				database.Load(dataFile);
 		}
 
-		public void Start()
-		{
-			listener.Start();
-			Thread thread = new Thread(Listen);
-			thread.IsBackground = true;
-			thread.Start();
-		}
-
-		public void Stop()
-		{
-			listener.Close();
-		}
-
-		private void Listen()
-		{
-			while (listener.IsListening)
-			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch (Exception)
-				{
-					return;
-				}
-				ThreadPool.QueueUserWorkItem(delegate { Answer(context); });
-			}
-		}
-
-		private void Answer(HttpListenerContext context)
+		protected override void Answer(HttpListenerContext context)
 		{
 			string body;
 			using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))

@@ -10,52 +10,24 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using Stubs;
 
 namespace WebServiceStandIn
 {
-	public class SharewareServiceStandIn
+	public class SharewareServiceStandIn : HttpStandIn
 	{
 		private const string serviceNamespace = "http://tempuri.org/";
-		private readonly HttpListener listener = new HttpListener();
 		private readonly string configuration;
 		public TextWriter output = Console.Out;
 
 		public SharewareServiceStandIn(int port, int abortTimerLength, int pollingTimerLength, int buyNowMaxNumPoll)
+			: base(port)
 		{
-			listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
 			configuration = String.Format("<AbortTimerLength>{0}</AbortTimerLength><PollingTimerLength>{1}</PollingTimerLength><BuyNowMaxNumPoll>{2}</BuyNowMaxNumPoll>",
 				abortTimerLength, pollingTimerLength, buyNowMaxNumPoll);
 		}
 
-		public void Start()
-		{
-			listener.Start();
-			new Thread(Listen) { IsBackground = true }.Start();
-		}
-
-		public void Stop()
-		{
-			listener.Close();
-		}
-
-		private void Listen()
-		{
-			while (listener.IsListening)
-			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch (Exception)
-				{
-					return;
-				}
-				ThreadPool.QueueUserWorkItem(delegate { Answer(context); });
-			}
-		}
-
-		private void Answer(HttpListenerContext context)
+		protected override void Answer(HttpListenerContext context)
 		{
 			XmlDocument request = new XmlDocument();
 			request.Load(context.Request.InputStream);
