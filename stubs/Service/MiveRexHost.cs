@@ -17,6 +17,7 @@ namespace ServiceStandIn
 		private const int viewSize = 4096;
 		private readonly string name = "MiveRex" + Guid.NewGuid().ToString("N");
 		private readonly object exchangeLock = new object();
+		private MemoryMappedFile map;
 		private MemoryMappedViewStream view;
 		private EventWaitHandle dataWritten, returnCodeRead;
 		public int Pid;
@@ -26,7 +27,8 @@ namespace ServiceStandIn
 		/// </summary>
 		public void Start(int servicePort, string logFile)
 		{
-			view = MemoryMappedFile.CreateOrOpen(name, viewSize).CreateViewStream(0, viewSize);
+			map = MemoryMappedFile.CreateOrOpen(name, viewSize);
+			view = map.CreateViewStream(0, viewSize);
 			dataWritten = new EventWaitHandle(false, EventResetMode.AutoReset, name + "Written");
 			returnCodeRead = new EventWaitHandle(true, EventResetMode.AutoReset, name + "Read");
 			int ownPid = Process.GetCurrentProcess().Id;
