@@ -167,6 +167,8 @@ namespace Tests
 		{
 			Action().AcknowledgeAlert(77, 1, "night shift");
 			Assert.Equal("night shift", fixture.Service.database.SelectSingleNode("//alert[@ERRID='77']/@ackedBy").Value);
+			Action().AcknowledgeAlert(77, 1, "Ann & Bob");
+			Assert.Equal("Ann & Bob", fixture.Service.database.SelectSingleNode("//alert[@ERRID='77']/@ackedBy").Value);
 		}
 
 		[Fact]

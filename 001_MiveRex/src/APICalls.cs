@@ -1,13 +1,14 @@
 using System;
 using System.Collections;
+using System.Net;
 using System.Xml;
 using ReqRespDNClient;
 
 namespace MiveRex
 {
     /// <summary>
-    /// Thin wrappers over the service's external API; exceptions are swallowed and empty or partial
-    /// results are returned.
+    /// Thin wrappers over the service's external API; a failure is logged and its text is returned
+    /// (for a list, as a key whose value is null).
     /// </summary>
     public class APICalls
     {
@@ -19,9 +20,8 @@ namespace MiveRex
                 string _DBGSource = "APICalls-AcknowledgeAlert";
                 Request request = new Request();
 
-                // Arguments are appended to the query unencoded, so an ackedBy containing '&' or
-                // '=' adds or alters parameters.
-                if (!request.SendExternalAPIRequest("ACK_ALERT", "&ERRID=" + errID + "&ACKALERTS=" + ackAlerts + "&ACKBY=" + ackedBy, ref aValue, false, _DBGSource))
+                // ackedBy is URL-encoded, so a name holding '&' or '=' stays one value.
+                if (!request.SendExternalAPIRequest("ACK_ALERT", "&ERRID=" + errID + "&ACKALERTS=" + ackAlerts + "&ACKBY=" + WebUtility.UrlEncode(ackedBy), ref aValue, false, _DBGSource))
                 {
                     Request.RecordErrMsg(_DBGSource, String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy));
                     // On failure the returned string is the error text, so callers must inspect
@@ -32,6 +32,8 @@ namespace MiveRex
             catch (Exception err)
             {
                 String _Error = err.ToString();
+                Request.RecordErrMsg("APICalls-AcknowledgeAlert", _Error);
+                aValue += String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
             }
             return aValue;
         }
@@ -61,6 +63,8 @@ namespace MiveRex
             catch (Exception err)
             {
                 String _Error = err.ToString();
+                Request.RecordErrMsg("APICalls-CreateServerList", _Error);
+                aValue[String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID)] = null;
             }
             return aValue;
 
@@ -91,6 +95,8 @@ namespace MiveRex
             catch (Exception err)
             {
                 String _Error = err.ToString();
+                Request.RecordErrMsg("APICalls-CreateMonitorList", _Error);
+                aValue[String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID)] = null;
             }
             return aValue;
 
@@ -99,8 +105,8 @@ namespace MiveRex
 
         /// <summary>
         /// Builds one entry per matching element: the key is its ID attribute and the value is a
-        /// table of its other attributes. Any exception stops the loop and leaves only the entries
-        /// added so far.
+        /// table of its other attributes; an element without ID is left out. Any exception stops the
+        /// loop, is logged and adds its message as a key whose value is null.
         /// </summary>
         public  void CreateAPIHashtable(String xmlSearchTag, ref String returnedAPIString, ref Hashtable mainList)
         {
@@ -120,6 +126,7 @@ namespace MiveRex
                 for (int i = 0; i < parentList.Count; i++)
                 {
                     Hashtable aValue = new Hashtable();
+                    curKey = "";
 
                     // Create a HashTable of the Values of all parameters in a XMLNode
                     foreach (XmlAttribute attributeNode in parentList[i].Attributes)
@@ -127,9 +134,6 @@ namespace MiveRex
                         switch (attributeNode.Name.ToUpper())
                         {
                             case "ID":
-                                // curKey is not reset between elements, so an element without ID
-                                // reuses the previous key and Add throws on the duplicate, ending
-                                // the loop.
                                 curKey = attributeNode.Value.ToString();
                                 break;
                             default:
@@ -137,12 +141,15 @@ namespace MiveRex
                                 break;
                         }
                     }
-                    mainList.Add(curKey, aValue);
+                    if (0 != curKey.Length)
+                        mainList.Add(curKey, aValue);
                 }
             }
             catch (Exception err)
             {
                 String _Error = err.ToString();
+                Request.RecordErrMsg("APICalls-CreateAPIHashtable", _Error);
+                mainList[String.Format("Failed to read the API {0} list. [{1}]", xmlSearchTag, err.Message)] = null;
             }
         }
         

@@ -734,9 +734,8 @@ namespace MiveRex
             }
             catch (Exception dang)
             {
-                // The exception text is captured here but never logged, so the script receives an
-                // empty table with no sign that an error occurred.
                 string danger = dang.ToString();
+                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", danger);
             }
             return monList;
         }
@@ -766,9 +765,8 @@ namespace MiveRex
             }
             catch (Exception dang)
             {
-                // Any exception is swallowed, and the script receives the table as it was at that
-                // point, which is empty unless the call completed.
                 string danger = dang.ToString();
+                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", danger);
             }
 
             return serverList;
@@ -794,8 +792,7 @@ namespace MiveRex
         /// <param name="ackedBy"></param>
         public void AcknowledgeAlert(Int64 errID, int ackAlerts, String ackedBy)
         {
-            // All exceptions are swallowed, so the script cannot tell whether the acknowledgement
-            // succeeded.
+            // A failure is logged, by ackAlert or here.
             try
             {
                 APICalls wh = new APICalls();
@@ -804,6 +801,7 @@ namespace MiveRex
             catch (Exception dang)
             {
                 string msgBad = dang.ToString();
+                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", msgBad);
             }
         }
 

@@ -429,8 +429,7 @@ namespace MiveRex
             if (compID == -1)
                 compID = Convert.ToInt32(MachineID);
 
-            // Errors are swallowed, so a failure yields an empty table; a request failure instead
-            // yields a single entry whose key is the error text and whose value is null.
+            // A failure yields an entry whose key is the error text and whose value is null.
             try
             {
                 APICalls api = new APICalls();
@@ -439,6 +438,7 @@ namespace MiveRex
             catch (Exception err)
             {
                 String _Error = err.ToString();
+                Request.RecordErrMsg("PSMonScriptObj", _Error);
             }
             return aValue;
         }
@@ -463,6 +463,7 @@ namespace MiveRex
             catch (Exception err)
             {
                 String _Error = err.ToString();
+                Request.RecordErrMsg("PSMonScriptObj", _Error);
             }
             return aValue;
         }

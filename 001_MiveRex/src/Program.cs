@@ -476,6 +476,7 @@ namespace MiveRex
 			string info = "{not set}";
 			string queryLog = "";
 			string pos = "";
+			VMWareHost esxServer = null;
 
 			try
 			{
@@ -494,7 +495,7 @@ namespace MiveRex
 				sUser = cmdLine["USER"];
 				string sPW = cmdLine["PW"];
 
-				VMWareHost esxServer = null;
+				esxServer = null;
 				
 				// Get from the map - Destroy entries we retrieve so that connection isn't in use by multiple threads at once
 				lock (m_esxHostMap)
@@ -514,7 +515,7 @@ namespace MiveRex
 					// Make sure we drop connections that have been
 					// idle long enough to be closed from our side.
 					esxServer.AutomaticallyRefreshStaleConnection = true;
-					esxServer.IgnoreCertificateErrors = true;
+					esxServer.IgnoreCertificateErrors = false;
 					
 					Request.RecordErrMsg("HandleGetESXInfo - creating new connection", "");
 					
@@ -722,6 +723,8 @@ namespace MiveRex
 				string errMsg = ex.Message + "    " + ex.StackTrace;
 				errMsg += "pos: " + pos;
 				Request.RecordErrMsg(string.Format("HandleGetESXInfo - outer catch, InfoType:{0}", info), errMsg);
+				if (null != esxServer)
+					esxServer.Disconnect();
 				respArchive.WriteToArchive("ERRID", (UInt32)3);
 				errMsg = string.Format("Failed while querying ESX server {0} for user {1}. {2} {3}", infoType, sUser, info, ex.Message);
 				respArchive.WriteToArchive("ERRINFO", errMsg);
@@ -757,6 +760,7 @@ namespace MiveRex
 			string info = "{not set}";
 			string queryLog = "";
 			string pos = "";
+			VMWareHost esxServer = null;
 
 			try
 			{
@@ -776,12 +780,12 @@ namespace MiveRex
 				// caller will have a connection ID which points to a connection.
 				if ("CONNECT" == info)
 				{
-					VMWareHost esxServer = new VMWareHost(infoType);
+					esxServer = new VMWareHost(infoType);
 
 					// Make sure we drop connections that have been
 					// idle long enough to be closed from our side.
 					esxServer.AutomaticallyRefreshStaleConnection = true;
-					esxServer.IgnoreCertificateErrors = true;
+					esxServer.IgnoreCertificateErrors = false;
 
 					bool connectionSucceeded = false;
 					try
@@ -815,7 +819,7 @@ namespace MiveRex
 					sUser = cmdLine["USER"];
 					string sPW = cmdLine["PW"];
 
-					VMWareHost esxServer = null;
+					esxServer = null;
 
 					// AUTH infotypes need a new connection...
 					if ("AUTH" != info)
@@ -840,7 +844,7 @@ namespace MiveRex
 						// Make sure we drop connections that have been
 						// idle long enough to be closed from our side.
 						esxServer.AutomaticallyRefreshStaleConnection = true;
-						esxServer.IgnoreCertificateErrors = true;
+						esxServer.IgnoreCertificateErrors = false;
 
 						Request.RecordErrMsg("HandleGetESXInfo - creating new connection", "");
 						
@@ -1008,6 +1012,8 @@ namespace MiveRex
 				string errMsg = ex.Message + "    " + ex.StackTrace;
 				errMsg += "pos: " + pos;
 				Request.RecordErrMsg(string.Format("HandleGetESXInfo - outer catch, InfoType:{0}", info), errMsg);
+				if (null != esxServer)
+					esxServer.Disconnect();
 				respArchive.WriteToArchive("ERRID", (UInt32)3);
 				errMsg = string.Format("Failed while querying ESX server {0} for user {1}. {2} {3}", infoType, sUser, info, ex.Message);
 				respArchive.WriteToArchive("ERRINFO", errMsg);
@@ -1035,6 +1041,8 @@ namespace MiveRex
 		static UInt32 HandlePlayWaveRequest(Arguments cmdLine)
 		{
 			string waveFileName = "";
+			NAudio.Wave.IWavePlayer waveOutDevice = null;
+			NAudio.Wave.WaveStream mainOutputStream = null;
 			
 			try
 			{
@@ -1048,7 +1056,6 @@ namespace MiveRex
 				catch (Exception) {}
 				
 				NAudio.Wave.WaveCallbackInfo callBack = NAudio.Wave.WaveCallbackInfo.NewWindow();
-				NAudio.Wave.IWavePlayer waveOutDevice = null;
 				
 				if (0 == waveDevice)
 				{
@@ -1060,7 +1067,7 @@ namespace MiveRex
 					((NAudio.Wave.WaveOut)waveOutDevice).DesiredLatency = 300;
 				}
 				
-				NAudio.Wave.WaveStream mainOutputStream = new NAudio.Wave.WaveFileReader(waveFileName);
+				mainOutputStream = new NAudio.Wave.WaveFileReader(waveFileName);
 				if (!(mainOutputStream.WaveFormat.Encoding == NAudio.Wave.WaveFormatEncoding.Pcm))
 				{
 					mainOutputStream = NAudio.Wave.WaveFormatConversionStream.CreatePcmStream(mainOutputStream);
@@ -1102,6 +1109,10 @@ namespace MiveRex
 				Request.RecordErrMsg("Helper.HandlePlayWaveRequest", 
 				                     string.Format("Exception: {0}, Stack={1}, filename={2}",
 				                                   e.Message, e.StackTrace, waveFileName));
+				if (null != waveOutDevice)
+					waveOutDevice.Dispose();
+				if (null != mainOutputStream)
+					mainOutputStream.Dispose();
 				
 				return (UInt32)0x80000008;
 			}
@@ -1158,6 +1169,7 @@ namespace MiveRex
 		{
 			string  pageContent = null;
 			DateTime start = DateTime.Now;
+			WebResponse response = null;
 			
 			try
 			{
@@ -1173,7 +1185,7 @@ namespace MiveRex
 				request.Method = "GET";
 
 				// Screen-scrape the return data...
-				WebResponse response = request.GetResponse();
+				response = request.GetResponse();
 				Stream stream = response.GetResponseStream();
 				StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8);
 				pageContent = sr.ReadToEnd();
@@ -1183,7 +1195,9 @@ namespace MiveRex
 			}
 			catch (Exception)
 			{
-				// noop;
+				// Closing the response closes its stream.
+				if (null != response)
+					response.Close();
 			}
 
 			timeToLoad = DateTime.Now - start;
