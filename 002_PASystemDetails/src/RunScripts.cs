@@ -48,6 +48,8 @@ namespace PASystemDetails
 
         private static System.Timers.Timer dropDeadTimer = null;
         private static System.Timers.Timer sendDataTimer = null;
+        // 1 once the results are being sent, by the main thread or the send timer.
+        private int sending = 0;
         public string errorLog = "";
 
         private bool saveOutPut = false;
@@ -116,6 +118,11 @@ namespace PASystemDetails
                 {
                     DoAllChecks();
                 }
+
+                // Only the first of this and the send timer sends; when the timer came first, its
+                // exit ends the process.
+                if (0 != Interlocked.Exchange(ref sending, 1))
+                    Thread.Sleep(Timeout.Infinite);
 
                 PutParametersUsingTicket2();
 
@@ -523,6 +530,7 @@ namespace PASystemDetails
         private Collection<PSObject> LoadRunScript(string fileName)
         {
             Collection<PSObject> results = null;
+            StreamReader file = null;
 
             try
             {
@@ -535,7 +543,7 @@ namespace PASystemDetails
                 // between checks.
                 OpenPipeline();
 
-                StreamReader file = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(fileName));
+                file = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(fileName));
 
                 // The script sees $Log as the logging object and $computername as the target host.
                 runspace.SessionStateProxy.SetVariable("Log", logger);
@@ -574,8 +582,7 @@ namespace PASystemDetails
                     Constants.Logging("NORMAL:", null, String.Format("PipeLine Error - [Time:{0}] [Mesage:{1}]", GetTimerValue(), sBuilder.ToString()), ref logging, ref logLocation);
                 }
 
-                // This is reached only when no exception is thrown. After an exception, the
-                // runspace from this call is not closed here.
+                // After an exception, the catch below closes the runspace and the file.
                 ClosePipeLine();
 
                 file.Close();
@@ -586,6 +593,8 @@ namespace PASystemDetails
             catch (Exception e)
             {
                 Constants.Logging("ERROR:", e, "Exception LoadRunScript", ref logging, ref logLocation);
+                if (pipeLine != null) ClosePipeLine();
+                if (file != null) file.Dispose();
             }
 
             // A null return means an exception occurred. An empty collection means the script ran
@@ -1606,11 +1615,11 @@ namespace PASystemDetails
         /// <param name="complete_code"></param>
         private void Error_Handler(string callingFunc, string requestedComp, string itemValue, ref string complete_code)
         {
-            if (itemValue.IndexOf("0x") != -1) complete_code = itemValue.Substring(itemValue.IndexOf("0x") + 2, 8);
-            else if (itemValue.IndexOf(" 8") != -1) complete_code = itemValue.Substring(itemValue.IndexOf(" 8") + 1, 8);
+            if (itemValue.IndexOf("0x") != -1) complete_code = itemValue.Substring(itemValue.IndexOf("0x") + 2, Math.Min(8, itemValue.Length - itemValue.IndexOf("0x") - 2));
+            else if (itemValue.IndexOf(" 8") != -1) complete_code = itemValue.Substring(itemValue.IndexOf(" 8") + 1, Math.Min(8, itemValue.Length - itemValue.IndexOf(" 8") - 1));
             // The fallback matches a space followed by '8' and keeps the 8 characters that start
-            // at the '8'. If neither pattern matches, complete_code keeps whatever value the
-            // caller had set.
+            // at the '8' (fewer where the text ends first). If neither pattern matches,
+            // complete_code keeps whatever value the caller had set.
             if (complete_code == "800706BA")
             {
                 //exception= The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)
@@ -1900,7 +1909,10 @@ namespace PASystemDetails
             try
             {
                 // Sends whatever has been gathered so far, then exits with
-                // EXIT_CODE_DATA_INCOMPLETE, whatever the outcome of the send.
+                // EXIT_CODE_DATA_INCOMPLETE, whatever the outcome of the send; unless the main
+                // thread or an earlier tick is already sending.
+                if (0 != Interlocked.Exchange(ref sending, 1))
+                    return;
                 PutParametersUsingTicket2();
                 sendDataTimer.Close();
                 CloseApp2(ExitCode.EXIT_CODE_DATA_INCOMPLETE);
@@ -2015,14 +2027,7 @@ namespace PASystemDetails
                     newText = newText.Replace("\"", "'");
                     text = newText.ToString();
                 }
-                // Backslashes are doubled before newlines are turned into "\n" escapes. Doing it
-                // in the other order would double the backslashes just added. Example: a"b\c
-                // followed by a line break becomes a'b\\c\n.
-                text = text.Replace("\\", "\\\\");     // Escape the \ and place \\
-                // "\r\n" is replaced first so that a Windows line break becomes one "\r\n" escape
-                // and not two separate ones.
-                text = text.Replace("\r\n", "\\r\\n").Replace("\r", "\\r").Replace("\n", "\\n");       //it replaces a single newline with the escaped representation \n
-
+                // Backslashes and line breaks stay as they are: the JSON serializer escapes them.
             }
             catch (Exception e)
             {
