@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using Client.Properties;
 using TALDANEX.TALDANEXClient.ClientStorage;
@@ -130,6 +131,41 @@ namespace Tests
 			{
 				silent.Stop();
 			}
+		}
+
+		/// <summary>
+		/// Registers against a service that answers with a SOAP fault holding this text.
+		/// </summary>
+		static string RegisterAgainstFault(string faultText)
+		{
+			HttpListener faulting = new HttpListener();
+			faulting.Prefixes.Add("http://127.0.0.1:18113/");
+			faulting.Start();
+			faulting.BeginGetContext(result =>
+			{
+				HttpListenerContext context = faulting.EndGetContext(result);
+				byte[] fault = Encoding.UTF8.GetBytes(String.Format("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><soap:Fault><faultcode>soap:Server</faultcode><faultstring>{0}</faultstring></soap:Fault></soap:Body></soap:Envelope>", faultText));
+				context.Response.StatusCode = 500;
+				context.Response.ContentType = "text/xml; charset=utf-8";
+				context.Response.OutputStream.Write(fault, 0, fault.Length);
+				context.Response.Close();
+			}, null);
+			try
+			{
+				UseWebService("http://127.0.0.1:18113/SharewareService.asmx");
+				return Run(new Serverprocessing(Registration()), p => p.HandleRegistration());
+			}
+			finally
+			{
+				faulting.Close();
+			}
+		}
+
+		[Fact]
+		public void AServiceFaultShowsItsReasonOrElseItsWholeText()
+		{
+			Assert.Equal("failed (None): Invalid token", RegisterAgainstFault("Server error. Reason: 'Invalid token'."));
+			Assert.Equal("failed (None): An unknown error occurred while contacting the server.The token isn't valid", RegisterAgainstFault("The token isn't valid"));
 		}
 
 		[Fact]

@@ -660,10 +660,15 @@ namespace TALDANEX.TALDANEXClient.UIHelper
 
             // Extracts the text between "Reason: '" and the next single quote; the 9 skips the
             // length of that marker. For the message "Server error. Reason: 'Invalid token'."
-            // indexReason lands on the I, and the result is "Invalid token".
+            // indexReason lands on the I, and the result is "Invalid token". Without the marker
+            // the whole message is shown.
             int indexReason = exception.Message.IndexOf("Reason: '");
-            indexReason += 9;
-            int indexNdx = exception.Message.IndexOf("'", indexReason);
+            int indexNdx = -1;
+            if (indexReason != -1)
+            {
+                indexReason += 9;
+                indexNdx = exception.Message.IndexOf("'", indexReason);
+            }
 
             if (indexNdx > 0)
             {
