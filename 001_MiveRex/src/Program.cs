@@ -494,8 +494,6 @@ namespace MiveRex
 				UInt32 connectionID = Convert.ToUInt32(cmdLine["CID"]);
 				sUser = cmdLine["USER"];
 				string sPW = cmdLine["PW"];
-
-				esxServer = null;
 				
 				// Get from the map - Destroy entries we retrieve so that connection isn't in use by multiple threads at once
 				lock (m_esxHostMap)
@@ -818,8 +816,6 @@ namespace MiveRex
 					UInt32 connectionID = Convert.ToUInt32(cmdLine["CID"]);
 					sUser = cmdLine["USER"];
 					string sPW = cmdLine["PW"];
-
-					esxServer = null;
 
 					// AUTH infotypes need a new connection...
 					if ("AUTH" != info)
