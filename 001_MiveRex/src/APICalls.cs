@@ -31,8 +31,7 @@ namespace MiveRex
             }
             catch (Exception err)
             {
-                String _Error = err.ToString();
-                Request.RecordErrMsg("APICalls-AcknowledgeAlert", _Error);
+                Request.RecordErrMsg("APICalls-AcknowledgeAlert", err.ToString());
                 aValue += String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
             }
             return aValue;
@@ -62,8 +61,7 @@ namespace MiveRex
             }
             catch (Exception err)
             {
-                String _Error = err.ToString();
-                Request.RecordErrMsg("APICalls-CreateServerList", _Error);
+                Request.RecordErrMsg("APICalls-CreateServerList", err.ToString());
                 aValue[String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID)] = null;
             }
             return aValue;
@@ -94,8 +92,7 @@ namespace MiveRex
             }
             catch (Exception err)
             {
-                String _Error = err.ToString();
-                Request.RecordErrMsg("APICalls-CreateMonitorList", _Error);
+                Request.RecordErrMsg("APICalls-CreateMonitorList", err.ToString());
                 aValue[String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID)] = null;
             }
             return aValue;
@@ -134,10 +131,10 @@ namespace MiveRex
                         switch (attributeNode.Name.ToUpper())
                         {
                             case "ID":
-                                curKey = attributeNode.Value.ToString();
+                                curKey = attributeNode.Value;
                                 break;
                             default:
-                                aValue.Add(attributeNode.Name.ToString(), attributeNode.Value.ToString());
+                                aValue.Add(attributeNode.Name, attributeNode.Value);
                                 break;
                         }
                     }
@@ -147,8 +144,7 @@ namespace MiveRex
             }
             catch (Exception err)
             {
-                String _Error = err.ToString();
-                Request.RecordErrMsg("APICalls-CreateAPIHashtable", _Error);
+                Request.RecordErrMsg("APICalls-CreateAPIHashtable", err.ToString());
                 mainList[String.Format("Failed to read the API {0} list. [{1}]", xmlSearchTag, err.Message)] = null;
             }
         }

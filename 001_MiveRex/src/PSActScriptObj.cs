@@ -43,9 +43,9 @@ namespace MiveRex
 
         #region Constructors
 
-        public PSActScriptObj(bool bDeg)
+        public PSActScriptObj(bool bDebugging)
         {
-            this.bDebugging = bDeg;
+            this.bDebugging = bDebugging;
         }
         #endregion Constructors
 
@@ -149,7 +149,7 @@ namespace MiveRex
 
             // This subtracts one to turn the script's 1-based index into the list's 0-based
             // position. For example, index 3 reads scriptRows[2].
-            rowData = (Dictionary<string, string>)this.scriptRows[index - 1];
+            rowData = this.scriptRows[index - 1];
 
             if (rowData.ContainsKey(keyName))
             {
@@ -418,8 +418,7 @@ namespace MiveRex
             {
                 // The column key is case-sensitive because the dictionaries use the default
                 // comparer. It must match the tag name the service writes.
-                string keyName = "CurrentValue";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("CurrentValue");
             }
         }
         /// <summary>
@@ -430,8 +429,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "Extra1";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("Extra1");
             }
         }
         /// <summary>
@@ -442,8 +440,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "Extra2";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("Extra2");
             }
         }
         /// <summary>
@@ -455,8 +452,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "Item";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("Item");
             }
         }
         /// <summary>
@@ -468,8 +464,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "ItemType";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("ItemType");
             }
         }
 
@@ -481,8 +476,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "LimitValue";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("LimitValue");
             }
         }
         /// <summary>
@@ -493,8 +487,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "State";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Data2("State");
             }
         }
         /// <summary>
@@ -691,14 +684,12 @@ namespace MiveRex
         {
             get
             {
-                string sResponse = "";
                 Assembly exeAssembly = Assembly.GetExecutingAssembly();
                 // Location is the path of the file this assembly was loaded from.
                 FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(exeAssembly.Location);
                 // FileVersion can be null when the file carries no version resource, and in that
                 // case the ToString call throws.
-                sResponse = fileVersionInfo.FileVersion.ToString();
-                return sResponse;
+                return fileVersionInfo.FileVersion.ToString();
             }
         }
 
@@ -729,13 +720,12 @@ namespace MiveRex
 
             try
             {
-                APICalls wh = new APICalls();
-                monList = wh.CreateMonitorList(compID, this.machine);
+                APICalls api = new APICalls();
+                monList = api.CreateMonitorList(compID, this.machine);
             }
-            catch (Exception dang)
+            catch (Exception err)
             {
-                string danger = dang.ToString();
-                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", danger);
+                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", err.ToString());
             }
             return monList;
         }
@@ -760,13 +750,12 @@ namespace MiveRex
 
             try
             {
-                APICalls wh = new APICalls();
-                serverList = wh.CreateServerList(groupID, includeChildGroups, this.machine);
+                APICalls api = new APICalls();
+                serverList = api.CreateServerList(groupID, includeChildGroups, this.machine);
             }
-            catch (Exception dang)
+            catch (Exception err)
             {
-                string danger = dang.ToString();
-                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", danger);
+                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", err.ToString());
             }
 
             return serverList;
@@ -795,13 +784,12 @@ namespace MiveRex
             // A failure is logged, by ackAlert or here.
             try
             {
-                APICalls wh = new APICalls();
-                wh.ackAlert(errID, ackAlerts, ackedBy);
+                APICalls api = new APICalls();
+                api.ackAlert(errID, ackAlerts, ackedBy);
             }
-            catch (Exception dang)
+            catch (Exception err)
             {
-                string msgBad = dang.ToString();
-                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", msgBad);
+                ReqRespDNClient.Request.RecordErrMsg("PSActScriptObj", err.ToString());
             }
         }
 
@@ -813,15 +801,15 @@ namespace MiveRex
         public void ToLog(string value)
         {
             string sResponse = "";
-            string headr = "ACTION_SCRIPT_LOG: ";
+            string header = "ACTION_SCRIPT_LOG: ";
             // The prefix marks these entries as script output in the service log.
-            string messg = headr + value;
+            string message = header + value;
             ReqRespDNClient.Request req = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode reqWorked = ReqRespDNClient.Request.rrCode.RRC_Success;
 
             // The message is inserted into the request text exactly as given, with no escaping.
             if (!req.SendRequest((uint)ReqRespDNClient.EPRORSrvRequestID.RSR_ActionScriptLog, 
-                String.Format("<MSG>{0}</MSG>", messg), 
+                String.Format("<MSG>{0}</MSG>", message), 
                 ref sResponse, ref reqWorked, true, "PSActScriptObj"))
             {
                 // A failed send is recorded in the local error log, which is the only record of

@@ -66,15 +66,15 @@ namespace MiveRex
         };
 
         /// <summary>
-        /// bDeg turns on the extra debug log lines that every request method writes on success.
+        /// bDebugging turns on the extra debug log lines that every request method writes on success.
         /// </summary>
-        public PSMonScriptObj(string name, uint compID, uint monID, string groupPath, bool bDeg)
+        public PSMonScriptObj(string name, uint compID, uint monID, string groupPath, bool bDebugging)
         {
             this.m_compName = name;
             this.m_compID = compID;
             this.m_monID = monID;
             this.m_groupPath = groupPath;
-            this.bDebugging = bDeg;
+            this.bDebugging = bDebugging;
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace MiveRex
             
             // TYPE C with request 325 sets a computer property, whereas CustomProp reads through
             // request 278 using the monitor ID with OT 1.
-            if (!request.SendRequest(325, String.Format("<TYPE>C</TYPE><ID>{0}</ID><NAME>{1}</NAME><VAL>{2}</VAL>",
+            if (!request.SendRequest((uint)EPRORSrvRequestID.RSR_SetCompCustomProp, String.Format("<TYPE>C</TYPE><ID>{0}</ID><NAME>{1}</NAME><VAL>{2}</VAL>",
                 computerID, propName, propVal), ref responseStr, ref errorCode, true, "PSMonScriptObj"))
             {
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Set Custom Value for CustomProp. [CID:{0}; NAME:{1}; VAL:{2}; RETURN CODE:{3}; DATA:{4}]", computerID, propName, propVal, errorCode, responseStr));
@@ -252,7 +252,7 @@ namespace MiveRex
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Getting Custom Value for CustomProp. [MONID:{0}; NAME:{1}; DATA:{2}]", MonID, name, responseStr));
             }
             
-            if (!request.SendRequest(278, String.Format("<OID>{0}</OID><OT>1</OT><NAME>{1}</NAME>",
+            if (!request.SendRequest((uint)EPRORSrvRequestID.RSR_GetCompCustomPropByName, String.Format("<OID>{0}</OID><OT>1</OT><NAME>{1}</NAME>",
                 this.MonID, name), ref responseStr, ref errorCode, true, "PSMonScriptObj"))
             {
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Get Custom Value for CustomProp. [MONID:{0}; NAME:{1}; RETURN CODE:{2}; DATA:{3}]", MonID, name, errorCode, responseStr));
@@ -293,7 +293,7 @@ namespace MiveRex
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Getting Inventory Value. [PropID:{0}; CompID:{1}]", propertyID, computerID));
             }
 
-            if (!request.SendRequest(318, String.Format("<PID>{0}</PID><CID>{1}</CID>", propertyID, computerID),
+            if (!request.SendRequest((uint)EPRORSrvRequestID.RSR_GetInventoryValue, String.Format("<PID>{0}</PID><CID>{1}</CID>", propertyID, computerID),
                 ref responseStr, ref errorCode, true, "PSMonScriptObj"))
             {
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Get Inventory Value. [PropID:{0}; CompID:{1}; RETURN CODE:{2}; DATA:{3}]", propertyID, computerID, errorCode, responseStr));
@@ -321,7 +321,7 @@ namespace MiveRex
             
             // Values are placed into the XML-style body without escaping, so a subject or body
             // containing '<' or '&' changes the message structure.
-            if (!request.SendRequest(252, String.Format("<TO>{0}</TO><FROM>{1}</FROM><SUBJECT>{2}</SUBJECT><BODY>{3}</BODY>",
+            if (!request.SendRequest((uint)EPRORSrvRequestID.RSR_SendMail, String.Format("<TO>{0}</TO><FROM>{1}</FROM><SUBJECT>{2}</SUBJECT><BODY>{3}</BODY>",
                 toAddress, fromAddress, emailSubject, emailBody), ref responseStr, ref errorCode, true, "PSMonScriptObj"))
             {
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Send Email Information to the service from SendMail. [TO:{0}; FROM:{1}; RETURN CODE:{2}]", toAddress, fromAddress, errorCode));
@@ -387,10 +387,9 @@ namespace MiveRex
             {
                 string leftElement = "<STAT>";
                 string rightElement = "</STAT>";
-                string stat = "";
                 // If <STAT> is absent, IndexOf gives -1, so the cut starts at index 5 of the reply
                 // rather than failing.
-                stat = responseStr.Substring(responseStr.IndexOf(leftElement) + leftElement.Length);
+                string stat = responseStr.Substring(responseStr.IndexOf(leftElement) + leftElement.Length);
                 monState = (MonitorStatusCodes)Convert.ToUInt16(stat.Substring(0, stat.IndexOf(rightElement)));
             }
 
@@ -409,7 +408,7 @@ namespace MiveRex
             
             Request request = new Request();
             Request.rrCode errorCode = 0;
-            if (!request.SendRequest(350, String.Format("<MSG>{0}</MSG>", inputData), 
+            if (!request.SendRequest((uint)EPRORSrvRequestID.RSR_ActionScriptLog, String.Format("<MSG>{0}</MSG>", inputData), 
                 ref responseStr, ref errorCode, true, "PSMonScriptObj"))
             {
                 Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to send Monitor ToLog to Service. [MONID:{0}; RETURN CODE:{1}]", MonID, errorCode));
@@ -437,8 +436,7 @@ namespace MiveRex
             }
             catch (Exception err)
             {
-                String _Error = err.ToString();
-                Request.RecordErrMsg("PSMonScriptObj", _Error);
+                Request.RecordErrMsg("PSMonScriptObj", err.ToString());
             }
             return aValue;
         }
@@ -462,8 +460,7 @@ namespace MiveRex
             }
             catch (Exception err)
             {
-                String _Error = err.ToString();
-                Request.RecordErrMsg("PSMonScriptObj", _Error);
+                Request.RecordErrMsg("PSMonScriptObj", err.ToString());
             }
             return aValue;
         }

@@ -126,7 +126,7 @@ namespace MiveRex
 			Request.sLogFilePath = args[9];
 			
 			Int32.TryParse(args[10], out Request.sMaxLogFileSize);
-			if (0 == (long)Request.sMaxLogFileSize)
+			if (0 == Request.sMaxLogFileSize)
 				Request.sMaxLogFileSize = 20000000;
 
 			// Work parameters
@@ -147,14 +147,12 @@ namespace MiveRex
 			sLog += string.Format("maxT:{0} kTM:{1} ", maxThreads, keepAliveMinutes);
 
 			// This way we don't stay here forever
-			System.Timers.Timer opTimeout = null;
-			opTimeout = new System.Timers.Timer(900000);
+			System.Timers.Timer opTimeout = new System.Timers.Timer(900000);
 			opTimeout.Elapsed += new System.Timers.ElapsedEventHandler(opTimeout_Elapsed);
 			opTimeout.Start();
 
 			// This way we don't stay here forever
-			System.Timers.Timer forceShutdownTimer = null;
-			forceShutdownTimer = new System.Timers.Timer(keepAliveMinutes * 60 * 1000);
+			System.Timers.Timer forceShutdownTimer = new System.Timers.Timer(keepAliveMinutes * 60 * 1000);
 			forceShutdownTimer.Elapsed += new System.Timers.ElapsedEventHandler(forceShutdownTimer_Elapsed);
 			forceShutdownTimer.Start();
 			
@@ -215,8 +213,8 @@ namespace MiveRex
 					{
 						// RETCODE PID|777777777
 
-						string[] afterColon = cmd.Split(' ', '|');
-						int pidRequested = Convert.ToInt32(afterColon[1]);
+						string[] retCodeParts = cmd.Split(' ', '|');
+						int pidRequested = Convert.ToInt32(retCodeParts[1]);
 						if(pidRequested != Process.GetCurrentProcess().Id)
 						{
                             Request.RecordErrMsg("Helper", string.Format("Skipping RETCODE request for PID {0}", pidRequested));
@@ -471,7 +469,7 @@ namespace MiveRex
 
 			string dataExchangeID = "";
 			UInt32 errorCode = 0;
-			string infoType = "{not set}";
+			string serverName = "{not set}";
 			string sUser = "{not set}";
 			string info = "{not set}";
 			string queryLog = "";
@@ -481,13 +479,13 @@ namespace MiveRex
 			try
 			{
 				// Get the target server
-				infoType = cmdLine["SERVER"];
+				serverName = cmdLine["SERVER"];
 				
 				// Using a DataExchange persistent cache location?
 				dataExchangeID = cmdLine["DEXID"];
 
 				Request.RecordErrMsg(
-					string.Format("HandleGetFullESXInfo - INFO:{0}  SERVER:{1}", info, infoType),
+					string.Format("HandleGetFullESXInfo - INFO:{0}  SERVER:{1}", info, serverName),
 					"");
 				
 				// Needed for all infotypes
@@ -508,7 +506,7 @@ namespace MiveRex
 
 				if (null == esxServer)
 				{
-					esxServer = new VMWareHost(infoType);
+					esxServer = new VMWareHost(serverName);
 					
 					// Make sure we drop connections that have been
 					// idle long enough to be closed from our side.
@@ -524,12 +522,12 @@ namespace MiveRex
 					}
 					catch (Exception ex)
 					{
-						string errMsg = string.Format("Target: {0}    ", infoType) + ex.Message + "    " + ex.StackTrace;
+						string errMsg = string.Format("Target: {0}    ", serverName) + ex.Message + "    " + ex.StackTrace;
 						Request.RecordErrMsg("HandleGetESXInfo - connect exception", errMsg);
 						
 						respArchive.WriteToArchive("ERRID", (UInt32)1);
 						
-						errMsg = string.Format("Failed to make ESX connection to {1}.  {0}", ex.Message, infoType);
+						errMsg = string.Format("Failed to make ESX connection to {1}.  {0}", ex.Message, serverName);
 						respArchive.WriteToArchive("ERRINFO", errMsg);
 						errorCode = 1;
 					}
@@ -551,7 +549,7 @@ namespace MiveRex
 							Request.RecordErrMsg("HandleGetESXInfo - login exception", errMsg);
 							
 							respArchive.WriteToArchive("ERRID", (UInt32)2);
-							errMsg = string.Format("Failed to login to ESX server {1} as {2}. {0}", ex.Message, infoType, sUser);
+							errMsg = string.Format("Failed to login to ESX server {1} as {2}. {0}", ex.Message, serverName, sUser);
 							respArchive.WriteToArchive("ERRINFO", errMsg);
 							
 							errorCode = 2;
@@ -724,9 +722,9 @@ namespace MiveRex
 				if (null != esxServer)
 					esxServer.Disconnect();
 				respArchive.WriteToArchive("ERRID", (UInt32)3);
-				errMsg = string.Format("Failed while querying ESX server {0} for user {1}. {2} {3}", infoType, sUser, info, ex.Message);
+				errMsg = string.Format("Failed while querying ESX server {0} for user {1}. {2} {3}", serverName, sUser, info, ex.Message);
 				respArchive.WriteToArchive("ERRINFO", errMsg);
-				errorCode = (UInt32)5;
+				errorCode = 5;
 			}
 
 			// Need to store it?
@@ -742,7 +740,7 @@ namespace MiveRex
 					ref xResponse, ref xRetCode, true, "HandleGetFullESXInfo");
 			}
 			else
-				errorCode = (UInt32)6;
+				errorCode = 6;
 			
 			return errorCode;
 		}
@@ -753,7 +751,7 @@ namespace MiveRex
 
 			string dataExchangeID = "";
 			UInt32 errorCode = 0;
-			string infoType = "{not set}";
+			string serverName = "{not set}";
 			string sUser = "{not set}";
 			string info = "{not set}";
 			string queryLog = "";
@@ -765,20 +763,20 @@ namespace MiveRex
 				info = cmdLine["INFO"];
 
 				// Get the target server
-				infoType = cmdLine["SERVER"];
+				serverName = cmdLine["SERVER"];
 				
 				// Using a DataExchange persistent cache location?
 				dataExchangeID = cmdLine["DEXID"];
 
 				Request.RecordErrMsg(
-					string.Format("HandleGetESXInfo - INFO:{0}  SERVER:{1}", info, infoType),
+					string.Format("HandleGetESXInfo - INFO:{0}  SERVER:{1}", info, serverName),
 					"");
 				
 				// If we're able to make the connection the reply message back to the
 				// caller will have a connection ID which points to a connection.
 				if ("CONNECT" == info)
 				{
-					esxServer = new VMWareHost(infoType);
+					esxServer = new VMWareHost(serverName);
 
 					// Make sure we drop connections that have been
 					// idle long enough to be closed from our side.
@@ -801,7 +799,7 @@ namespace MiveRex
 
 						respArchive.WriteToArchive("ERRID", (UInt32)1);
 
-						errMsg = string.Format("Failed to make ESX connection to {1}.  {0}", ex.Message, infoType);
+						errMsg = string.Format("Failed to make ESX connection to {1}.  {0}", ex.Message, serverName);
 						respArchive.WriteToArchive("ERRINFO", errMsg);
 					}
 
@@ -835,7 +833,7 @@ namespace MiveRex
 					bool bKeepGoing = true;
 					if (null == esxServer)
 					{
-						esxServer = new VMWareHost(infoType);
+						esxServer = new VMWareHost(serverName);
 
 						// Make sure we drop connections that have been
 						// idle long enough to be closed from our side.
@@ -851,12 +849,12 @@ namespace MiveRex
 						}
 						catch (Exception ex)
 						{
-							string errMsg = string.Format("Target: {0}    ", infoType) + ex.Message + "    " + ex.StackTrace;
+							string errMsg = string.Format("Target: {0}    ", serverName) + ex.Message + "    " + ex.StackTrace;
 							Request.RecordErrMsg("HandleGetESXInfo - connect exception", errMsg);
 
 							respArchive.WriteToArchive("ERRID", (UInt32)1);
 
-							errMsg = string.Format("Failed to make ESX connection to {1}.  {0}", ex.Message, infoType);
+							errMsg = string.Format("Failed to make ESX connection to {1}.  {0}", ex.Message, serverName);
 							respArchive.WriteToArchive("ERRINFO", errMsg);
 
 							bKeepGoing = false;
@@ -879,7 +877,7 @@ namespace MiveRex
 								Request.RecordErrMsg("HandleGetESXInfo - login exception", errMsg);
 
 								respArchive.WriteToArchive("ERRID", (UInt32)2);
-								errMsg = string.Format("Failed to login to ESX server {1} as {2}. {0}", ex.Message, infoType, sUser);
+								errMsg = string.Format("Failed to login to ESX server {1} as {2}. {0}", ex.Message, serverName, sUser);
 								respArchive.WriteToArchive("ERRINFO", errMsg);
 
 								bKeepGoing = false;
@@ -1011,9 +1009,9 @@ namespace MiveRex
 				if (null != esxServer)
 					esxServer.Disconnect();
 				respArchive.WriteToArchive("ERRID", (UInt32)3);
-				errMsg = string.Format("Failed while querying ESX server {0} for user {1}. {2} {3}", infoType, sUser, info, ex.Message);
+				errMsg = string.Format("Failed while querying ESX server {0} for user {1}. {2} {3}", serverName, sUser, info, ex.Message);
 				respArchive.WriteToArchive("ERRINFO", errMsg);
-				errorCode = (UInt32)5;
+				errorCode = 5;
 			}
 
 			// Need to store it?
@@ -1029,7 +1027,7 @@ namespace MiveRex
 					ref xResponse, ref xRetCode, true, "HandleGetESXInfo");
 			}
 			else
-				errorCode = (UInt32)6;
+				errorCode = 6;
 			
 			return errorCode;
 		}
@@ -1110,7 +1108,7 @@ namespace MiveRex
 				if (null != mainOutputStream)
 					mainOutputStream.Dispose();
 				
-				return (UInt32)0x80000008;
+				return 0x80000008;
 			}
 		}
 		
