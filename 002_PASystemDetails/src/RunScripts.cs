@@ -138,7 +138,6 @@ namespace PASystemDetails
             }
             catch (Exception e)
             {
-                string msg = e.ToString();
                 Constants.Logging("ERROR:", e, String.Format("Exception StartScripts Error Code: {0}", Convert.ToInt16(ExitCode.EXIT_CODE_TOP_EXCEPTION)), ref logging, ref logLocation);
                 CloseApp2(ExitCode.EXIT_CODE_TOP_EXCEPTION);
             }
@@ -319,9 +318,8 @@ namespace PASystemDetails
                         parentProcess.EnableRaisingEvents = true;
                         parentProcess.Exited += new EventHandler(parentProcess_Exited);
                     }
-                    catch (Exception ee)
+                    catch (Exception)
                     {
-                        string newResponse = ee.ToString();
                     }
                 }
                 
@@ -379,8 +377,7 @@ namespace PASystemDetails
 
             try
             {
-                RunScripts.ReturnFileCode returnCode = RunScripts.ReturnFileCode.FILE_CODE_ERROR;
-                returnCode = BuildReturnString(ref returnJSONString);
+                RunScripts.ReturnFileCode returnCode = BuildReturnString(ref returnJSONString);
 
                 switch (returnCode)
                 {
@@ -668,7 +665,7 @@ namespace PASystemDetails
                 string fileName = @"PASystemDetails.Script_WindowsUpdates2.txt";
                 short updateTotal = 0;
                 bool blGoodData = false;
-                bool blError = true;
+                bool blNoError = true;
 
                 results = LoadRunScript(fileName);
 
@@ -678,7 +675,7 @@ namespace PASystemDetails
                 {
                     lock (globalLock)
                     {
-                        // blError works in reverse: it stays true only if no error item and no
+                        // blNoError stays true only if no error item and no
                         // unknown name was seen. Only then are the total and the complete code
                         // stored. Otherwise total_count is sent as null.
                         wu.complete_code = InComplete_Code;
@@ -741,20 +738,20 @@ namespace PASystemDetails
                                     Constants.Logging("NORMAL:", null, String.Format("{0} - List of Updates, {1}", requestedComp.ToUpper(), returnString), ref logging, ref logLocation);
                                     break;
                                 case "update_session_error":
-                                    blError = false;
+                                    blNoError = false;
                                     Error_Handler("WindowsSystemUpdates", requestedComp.ToUpper(), returnString, ref wu.complete_code);
                                     break;
                                 case "autoupdate_notification_level":
-                                    blError = false;
+                                    blNoError = false;
                                     Error_Handler("WindowsSystemUpdates: Autoupdate Notification Level", requestedComp.ToUpper(), returnString, ref wu.complete_code);
                                     break;
                                 default:
-                                    blError = false;
+                                    blNoError = false;
                                     Constants.Logging("DEB:", null, String.Format("Item: {0} did not match class member name in the WindowsSystemUpdates class.", name), ref bDebugLogging, ref logLocation);
                                     break;
                             }
                         }
-                        if (blError)
+                        if (blNoError)
                         {
                             wu.total_count = Convert.ToUInt16(updateTotal);
                             wu.complete_code = Complete_Code;
@@ -791,11 +788,9 @@ namespace PASystemDetails
 
                 GetAntiVirus gav = new GetAntiVirus();
 
-                string response = "";
-
                 lock (globalLock)
                 {
-                    response = gav.FindAVProduct(requestedComp, ref avi);
+                    gav.FindAVProduct(requestedComp, ref avi);
                 }              
 
                 Constants.Logging("NORMAL:", null, String.Format("Finished AntiVirusInforamtion on {0} [{1}]", requestedComp.ToUpper(), GetTimerValue()), ref logging, ref logLocation);
@@ -966,7 +961,7 @@ namespace PASystemDetails
                         {
                             cpu = new CPUInfomation();
                             cpu.complete_code = InComplete_Code;
-                            bool blError = false;
+                            bool blKeep = false;
 
                             for (int i = 0; i < ((object[])result.BaseObject).Length; i++)
                             {
@@ -978,10 +973,9 @@ namespace PASystemDetails
                                 {
                                     name = ConvertPSNameToClassName(((object[])((object[])result.BaseObject)[i])[0].ToString());
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     blInternalError = true;
-                                    string msg = e.ToString();
                                 }
 
                                 if (!blInternalError)
@@ -996,9 +990,8 @@ namespace PASystemDetails
                                         itemValue = CleanUpString(((object[])result.BaseObject)[1].ToString());
                                         i++;
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string msg = e.ToString();
                                     }
                                 }
 
@@ -1010,7 +1003,7 @@ namespace PASystemDetails
                                         // The flag decides whether this CPU is added to the list.
                                         // It is set by a non-empty processor name or by an error
                                         // item, so an entry with no name and no error is dropped.
-                                        if (itemValue != "" && itemValue != null) blError = true;
+                                        if (itemValue != "" && itemValue != null) blKeep = true;
                                         break;
                                     case "number_of_cores":
                                         cpu.number_of_cores = Convert.ToUInt32(itemValue);
@@ -1029,7 +1022,7 @@ namespace PASystemDetails
                                         break;
                                     case "error":
                                         Error_Handler("CPUInformation", requestedComp.ToUpper(), itemValue, ref cpu.complete_code);
-                                        blError = true;
+                                        blKeep = true;
                                         break;
                                     default:
                                         Constants.Logging("ERROR:", null, String.Format("Item: {0} did not match class member name in the CPUInformation class.", name), ref logging, ref logLocation);
@@ -1037,10 +1030,10 @@ namespace PASystemDetails
                                 }
                             }
 
-                            if (blError)
+                            if (blKeep)
                             {
                                 cpuList.Add(cpu);
-                                blError = false;
+                                blKeep = false;
                             }
                         }
                     }
@@ -1094,10 +1087,9 @@ namespace PASystemDetails
                                 {
                                     name = ConvertPSNameToClassName(((object[])((object[])result.BaseObject)[i])[0].ToString());
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     blError = true;
-                                    string msg = e.ToString();
                                 }
 
                                 if (!blError)
@@ -1112,9 +1104,8 @@ namespace PASystemDetails
                                         itemValue = CleanUpString(((object[])result.BaseObject)[1].ToString());
                                         i++;
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string msg = e.ToString();
                                     }
                                 }
 
@@ -1206,7 +1197,7 @@ namespace PASystemDetails
                     {
                         foreach (PSObject result in results)
                         {
-                            bool blError = false;
+                            bool blKeep = false;
 
                             drive = new DriveInfomation();
                             drive.complete_code = InComplete_Code;
@@ -1220,10 +1211,9 @@ namespace PASystemDetails
                                 {
                                     name = ConvertPSNameToClassName(((object[])((object[])result.BaseObject)[i])[0].ToString());
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     blInternalError = true;
-                                    string msg = e.ToString();
                                 }
 
                                 if (!blInternalError)
@@ -1238,9 +1228,8 @@ namespace PASystemDetails
                                         itemValue = CleanUpString(((object[])result.BaseObject)[1].ToString());
                                         i++;
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string msg = e.ToString();
                                     }
                                 }
 
@@ -1256,7 +1245,7 @@ namespace PASystemDetails
                                         // added unless an error item is present.
                                         if (itemValue.IndexOf("hard disk") != -1)     // Only Hard Drives!  Don't want any SSD's!
                                         {
-                                            blError = true;
+                                            blKeep = true;
                                         }
                                         break;
                                     case "status":
@@ -1264,14 +1253,14 @@ namespace PASystemDetails
                                         break;
                                     case "disk_drive_error":
                                         Error_Handler("DriveInformation2", requestedComp.ToUpper(), itemValue, ref drive.complete_code);
-                                        blError = true;
+                                        blKeep = true;
                                         break;
                                     default:
                                         Constants.Logging("ERROR:", null, String.Format("Item: {0} did not match class member name in the DriveInformation2 class.", name), ref logging, ref logLocation);
                                         break;
                                 }
                             }
-                            if (blError)
+                            if (blKeep)
                             {
                                 // A drive still marked incomplete is promoted to complete when it
                                 // is kept. A hex code set by Error_Handler is preserved.
@@ -1317,7 +1306,7 @@ namespace PASystemDetails
                     {
                         foreach (PSObject result in results)
                         {
-                            bool blError = false;
+                            bool blKeep = false;
                             dsi = new DiskSpaceInformation();
                             dsi.complete_code = InComplete_Code;
                             for (int i = 0; i < ((object[])result.BaseObject).Length; i++)
@@ -1330,10 +1319,9 @@ namespace PASystemDetails
                                 {
                                     name = ConvertPSNameToClassName(((object[])((object[])result.BaseObject)[i])[0].ToString());
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     blInternalError = true;
-                                    string msg = e.ToString();
                                 }
 
                                 if (!blInternalError)
@@ -1348,9 +1336,8 @@ namespace PASystemDetails
                                         itemValue = CleanUpString(((object[])result.BaseObject)[1].ToString());
                                         i++;
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string msg = e.ToString();
                                     }
                                 }
 
@@ -1369,11 +1356,11 @@ namespace PASystemDetails
                                         dsi.complete_code = Complete_Code;
                                         // A volume is kept only if it reports a size above zero or
                                         // an error. Zero-size entries are dropped.
-                                        if (dsi.size > 0) blError = true;
+                                        if (dsi.size > 0) blKeep = true;
                                         break;
                                     case "disk_space_error":
                                         Error_Handler("DiskSpaceInformation", requestedComp.ToUpper(), itemValue, ref dsi.complete_code);
-                                        blError = true;
+                                        blKeep = true;
                                         // Skips the element after the error item, treating it as
                                         // part of the error.
                                         i++;
@@ -1383,7 +1370,7 @@ namespace PASystemDetails
                                         break;
                                 }
                             }
-                            if (blError)
+                            if (blKeep)
                             {
                                 diskSpaceList.Add(dsi);
                             }
@@ -1439,10 +1426,9 @@ namespace PASystemDetails
                                 {
                                     name = ConvertPSNameToClassName(((object[])((object[])result.BaseObject)[i])[0].ToString());
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     blError = true;
-                                    string msg = e.ToString();
                                 }
 
                                 if (!blError)
@@ -1457,9 +1443,8 @@ namespace PASystemDetails
                                         itemValue = CleanUpString(((object[])result.BaseObject)[1].ToString());
                                         i++;
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string msg = e.ToString();
                                     }
                                 }
 
@@ -1528,7 +1513,7 @@ namespace PASystemDetails
                     {
                         foreach (PSObject result in results)
                         {
-                            bool blError = false;
+                            bool blComplete = false;
 
                             bi = new BIOSInformation();
                             bi.complete_code = InComplete_Code;
@@ -1545,10 +1530,9 @@ namespace PASystemDetails
                                     // value.
                                     name = ConvertPSNameToClassName(((object[])result.BaseObject)[0].ToString());
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     blInternalError = true;
-                                    string msg = e.ToString();
                                 }
 
                                 if (!blInternalError)
@@ -1563,9 +1547,8 @@ namespace PASystemDetails
                                         itemValue = CleanUpString(((object[])result.BaseObject)[1].ToString());
                                         i++;
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string msg = e.ToString();
                                     }
                                 }
 
@@ -1574,7 +1557,7 @@ namespace PASystemDetails
                                 {
                                     case "serial_number":
                                         bi.serial_number = itemValue;
-                                        blError = true;
+                                        blComplete = true;
                                         break;
                                     case "bios_error":
                                         Error_Handler("BIOSInfomation", requestedComp.ToUpper(), itemValue, ref bi.complete_code);
@@ -1584,7 +1567,7 @@ namespace PASystemDetails
                                         break;
                                 }
                             }
-                            if (blError)
+                            if (blComplete)
                             {
                                 // A serial number marks the BIOS section complete. bi is replaced
                                 // for each result, so only the last result survives.
@@ -1692,20 +1675,6 @@ namespace PASystemDetails
 
                 string propertiesEndString = "}}";
 
-
-
-                string wuString = "";
-                string avString = "";
-                string sysString = "";
-                string cpuString = "";
-                string disInfoString = "";
-                string disSpaceString = "";
-                string tasksInfoString = "";
-                string applInfoString = "";
-                string biosInfoString = "";
-
-
-
                 // The lock matters because SendData_Elapsed can call this on a timer thread while
                 // the checks are still filling the same objects.
                 lock (globalLock)
@@ -1726,8 +1695,7 @@ namespace PASystemDetails
                     if (wu.IsThereData)
                     {
                         returnString += windowsUpdateString;
-                        wuString = ConverterObjectToJson(wu);
-                        returnString += wuString;
+                        returnString += ConverterObjectToJson(wu);
                     }
                 }
 
@@ -1736,8 +1704,7 @@ namespace PASystemDetails
                     if (avi.IsThereData)
                     {
                         returnString += antivirusString;
-                        avString = ConverterObjectToJson(avi);
-                        returnString += avString;
+                        returnString += ConverterObjectToJson(avi);
                     }
                 }
 
@@ -1747,8 +1714,7 @@ namespace PASystemDetails
                     if (si.IsThereData)
                     {
                         returnString += systemString;
-                        sysString = ConverterObjectToJson(si);
-                        returnString += sysString;
+                        returnString += ConverterObjectToJson(si);
                     }
                 }
 
@@ -1757,8 +1723,7 @@ namespace PASystemDetails
                     if (cpuList.Count >= 1)
                     {
                         returnString += cpuInfoString;
-                        cpuString = ConverterObjectToJson(cpuList);
-                        returnString += cpuString;
+                        returnString += ConverterObjectToJson(cpuList);
                     }
                 }
 
@@ -1767,8 +1732,7 @@ namespace PASystemDetails
                     if (diskInformation.Count >= 1)
                     {
                         returnString += driveInfoString;
-                        disInfoString = ConverterObjectToJson(diskInformation);
-                        returnString += disInfoString;
+                        returnString += ConverterObjectToJson(diskInformation);
                     }
                 }
 
@@ -1777,8 +1741,7 @@ namespace PASystemDetails
                     if (diskSpaceList.Count >= 1)
                     {
                         returnString += driveSpaceString;
-                        disSpaceString = ConverterObjectToJson(diskSpaceList);
-                        returnString += disSpaceString;
+                        returnString += ConverterObjectToJson(diskSpaceList);
                     }
                 }
 
@@ -1787,8 +1750,7 @@ namespace PASystemDetails
                     if (tasksList.Count >= 1)
                     {
                         returnString += tasksString;
-                        tasksInfoString = ConverterObjectToJson(tasksList);
-                        returnString += tasksInfoString;
+                        returnString += ConverterObjectToJson(tasksList);
                     }
                 }
 
@@ -1797,8 +1759,7 @@ namespace PASystemDetails
                     if (appList.Count >= 1)
                     {
                         returnString += appString;
-                        applInfoString = ConverterObjectToJson(appList);
-                        returnString += applInfoString;
+                        returnString += ConverterObjectToJson(appList);
                     }
                 }
 
@@ -1807,8 +1768,7 @@ namespace PASystemDetails
                     if (bi.IsThereData)
                     {
                         returnString += biosString;
-                        biosInfoString = ConverterObjectToJson(bi);
-                        returnString += biosInfoString;
+                        returnString += ConverterObjectToJson(bi);
                     }
                 }
 
@@ -1850,23 +1810,22 @@ namespace PASystemDetails
         {
             try
             {
-                uint seconds = Convert.ToUInt32(killTime);
-                // killTime is in milliseconds despite the variable name "seconds". With the
-                // default 720000, the kill timer fires after 12 minutes.
-                dropDeadTimer = new System.Timers.Timer(seconds);
+                uint milliseconds = Convert.ToUInt32(killTime);
+                // With the default 720000, the kill timer fires after 12 minutes.
+                dropDeadTimer = new System.Timers.Timer(milliseconds);
                 dropDeadTimer.Elapsed += new System.Timers.ElapsedEventHandler(DropDead_Elapsed);
                 dropDeadTimer.Start();
-                Constants.Logging("NORMAL:", null, String.Format("Starting Drop Dead Timer on {0} RunTime={1} mins", requestedComp.ToUpper(), (seconds / 1000) / 60), ref logging, ref logLocation);
+                Constants.Logging("NORMAL:", null, String.Format("Starting Drop Dead Timer on {0} RunTime={1} mins", requestedComp.ToUpper(), (milliseconds / 1000) / 60), ref logging, ref logLocation);
 
                 // The send timer fires one minute before the kill timer, so partial data can still
                 // go out. With the default that is 720000 - 60000 = 660000 ms (11 minutes). The
                 // subtraction is unsigned. At exactly 60000 the interval is 0, and below 60000 it
                 // wraps past Int32.MaxValue. Either way the Timer constructor throws, and the
                 // catch below exits with EXIT_CODE_ERROR.
-                sendDataTimer = new System.Timers.Timer(seconds - 60000);
+                sendDataTimer = new System.Timers.Timer(milliseconds - 60000);
                 sendDataTimer.Elapsed += new System.Timers.ElapsedEventHandler(SendData_Elapsed);
                 sendDataTimer.Start();
-                Constants.Logging("NORMAL:", null, String.Format("Starting Send Data Timer on {0} RunTime={1} mins", requestedComp.ToUpper(), ((seconds - 60000) / 1000) / 60), ref logging, ref logLocation);
+                Constants.Logging("NORMAL:", null, String.Format("Starting Send Data Timer on {0} RunTime={1} mins", requestedComp.ToUpper(), ((milliseconds - 60000) / 1000) / 60), ref logging, ref logLocation);
 
                 startDate = DateTime.Now;
 
