@@ -663,16 +663,16 @@ namespace TALDANEX.TALDANEXClient.UIHelper
             // indexReason lands on the I, and the result is "Invalid token". Without the marker
             // the whole message is shown.
             int indexReason = exception.Message.IndexOf("Reason: '");
-            int indexNdx = -1;
+            int indexEnd = -1;
             if (indexReason != -1)
             {
                 indexReason += 9;
-                indexNdx = exception.Message.IndexOf("'", indexReason);
+                indexEnd = exception.Message.IndexOf("'", indexReason);
             }
 
-            if (indexNdx > 0)
+            if (indexEnd > 0)
             {
-                reason = exception.Message.Substring(indexReason, indexNdx - indexReason);
+                reason = exception.Message.Substring(indexReason, indexEnd - indexReason);
             }
             else
             {
