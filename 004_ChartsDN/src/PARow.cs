@@ -25,9 +25,8 @@ namespace ChartsDN {
 			{
 				if (value == null)
 					return;
-				PAField[] fields = value as PAField[];
 				fieldList.Clear();
-				foreach (PAField field in fields)
+				foreach (PAField field in value)
 				{
 					fieldList.Add(field);
 				}
