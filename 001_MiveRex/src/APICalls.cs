@@ -15,6 +15,7 @@ namespace MiveRex
         public string ackAlert(long errID, int ackAlerts, string ackedBy)
         {
             string aValue = "";
+            string failure = String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
             try
             {
                 string _DBGSource = "APICalls-AcknowledgeAlert";
@@ -23,16 +24,16 @@ namespace MiveRex
                 // ackedBy is URL-encoded, so a name holding '&' or '=' stays one value.
                 if (!request.SendExternalAPIRequest("ACK_ALERT", "&ERRID=" + errID + "&ACKALERTS=" + ackAlerts + "&ACKBY=" + WebUtility.UrlEncode(ackedBy), ref aValue, false, _DBGSource))
                 {
-                    Request.RecordErrMsg(_DBGSource, String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy));
+                    Request.RecordErrMsg(_DBGSource, failure);
                     // On failure the returned string is the error text, so callers must inspect
                     // the content to detect failure.
-                    aValue += String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
+                    aValue += failure;
                 }
             }
             catch (Exception err)
             {
                 Request.RecordErrMsg("APICalls-AcknowledgeAlert", err.ToString());
-                aValue += String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
+                aValue += failure;
             }
             return aValue;
         }
@@ -41,6 +42,7 @@ namespace MiveRex
         {
 
             Hashtable aValue = new Hashtable();
+            string failure = String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID);
 
             try
             {
@@ -51,8 +53,8 @@ namespace MiveRex
 
                 if (!request.SendExternalAPIRequest("GET_SERVER_LIST", "&GID=" + groupID + "&ALL=" + includeChildGroups + "&XML=1", ref returnedAPIString, false, _DBGSource))
                 {
-                    Request.RecordErrMsg(_DBGSource, String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID));
-                    aValue.Add(String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID), null);
+                    Request.RecordErrMsg(_DBGSource, failure);
+                    aValue.Add(failure, null);
                 }
                 else
                 {
@@ -62,7 +64,7 @@ namespace MiveRex
             catch (Exception err)
             {
                 Request.RecordErrMsg("APICalls-CreateServerList", err.ToString());
-                aValue[String.Format("Failed to get API Server Information output. [ComputerName:{0}; groupID:{1}]", ComputerName, groupID)] = null;
+                aValue[failure] = null;
             }
             return aValue;
 
@@ -72,6 +74,7 @@ namespace MiveRex
         {
 
             Hashtable aValue = new Hashtable();
+            string failure = String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID);
 
             try
             {
@@ -82,8 +85,8 @@ namespace MiveRex
                 
                 if (!request.SendExternalAPIRequest("GET_MONITOR_INFO", "&CID=" + compID+ "&FORMAT_DATE=1", ref returnedAPIString, false, _DBGSource))
                 {
-                    Request.RecordErrMsg(_DBGSource, String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID));
-                    aValue.Add(String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID), null);
+                    Request.RecordErrMsg(_DBGSource, failure);
+                    aValue.Add(failure, null);
                 }
                 else
                 {
@@ -93,7 +96,7 @@ namespace MiveRex
             catch (Exception err)
             {
                 Request.RecordErrMsg("APICalls-CreateMonitorList", err.ToString());
-                aValue[String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID)] = null;
+                aValue[failure] = null;
             }
             return aValue;
 
